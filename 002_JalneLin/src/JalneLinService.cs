@@ -51,13 +51,13 @@ namespace JalneLin
         private ConcurrentDictionary<BackgroundWorker, Release> workerReleaseLink = new ConcurrentDictionary<BackgroundWorker, Release>();
 
         /// <summary>
-        /// Any license other than Full uses the "free" endpoint. Example: Full gives BaseUrl +
+        /// Any license other than FULL uses the "free" endpoint. Example: FULL gives BaseUrl +
         /// "full", and requests then go to ".../full/release/".
         /// </summary>
         public JalneLinService(LicenseTypeEnum license)
         {
             Url = BaseUrl + "free";
-            if (license == LicenseTypeEnum.Full)
+            if (license == LicenseTypeEnum.FULL)
             {
                 Url = BaseUrl + "full";
             }
