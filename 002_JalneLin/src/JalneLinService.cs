@@ -17,7 +17,8 @@ namespace JalneLin
 {
     public class JalneLinService
     {
-        private const string BaseUrl = "https://api.tagservice.example/tagman/v3/";
+        // TAGSERVICE_URL, when set, replaces the service address, e.g. "http://127.0.0.1:8740/tagman/v3/".
+        private readonly string BaseUrl = Environment.GetEnvironmentVariable("TAGSERVICE_URL") ?? "https://api.tagservice.example/tagman/v3/";
         private string Url;
 
         /// <summary>

@@ -1,0 +1,215 @@
+// Stand-in for the online music tag service and the cover archive (coverartarchive.org, reached
+// through http_proxy). It answers both tiers alike from catalog.json beside it: every answer is
+// found, filtered and scored from the request and the catalogue.
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using Newtonsoft.Json.Linq;
+
+namespace Stubs
+{
+    public class TagService : IDisposable
+    {
+        private static readonly Regex ServicePath = new Regex(@"/(free|full)/(release|tracks|artist/track|artist/release)/$");
+
+        private readonly HttpListener listener = new HttpListener();
+        private readonly TextWriter log;
+        private readonly List<JObject> releases;
+        private readonly List<JObject> tracks;
+
+        /// <summary>
+        /// Reads the catalogue and starts answering on http://*:port/. Each answered request is
+        /// written to log as "METHOD URL STATUS".
+        /// </summary>
+        public TagService(int port, TextWriter log)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            JObject catalog = JObject.Parse(File.ReadAllText(Path.Combine(folder, "catalog.json")));
+            releases = catalog["releases"].Children<JObject>().ToList();
+            tracks = catalog["tracks"].Children<JObject>().ToList();
+            this.log = log;
+
+            listener.Prefixes.Add(string.Format("http://*:{0}/", port));
+            listener.Start();
+            new Thread(Listen) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+
+        private void Listen()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    // The listener was closed.
+                    return;
+                }
+                Answer(context);
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string path = request.Url.AbsolutePath;
+            int status = 404;
+            JObject answer = null;
+            try
+            {
+                Match match = ServicePath.Match(path);
+                if (request.HttpMethod == "GET" && path.StartsWith("/release/"))
+                {
+                    answer = CoverArchive(path.Substring("/release/".Length));
+                }
+                else if (request.HttpMethod == "POST" && match.Success)
+                {
+                    using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                    {
+                        answer = Lookup(match.Groups[2].Value, HttpUtility.ParseQueryString(reader.ReadToEnd()));
+                    }
+                }
+                if (answer != null)
+                {
+                    status = 200;
+                }
+            }
+            catch (Exception)
+            {
+                // A request without the parameters its lookup needs.
+                status = 400;
+            }
+
+            context.Response.StatusCode = status;
+            if (answer != null)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString());
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            // Logged before the answer is closed, so the caller finds the line once it has the answer.
+            log.WriteLine(string.Format("{0} {1} {2}", request.HttpMethod, request.RawUrl, status));
+            context.Response.Close();
+        }
+
+        /// <summary>
+        /// Answers a tag service lookup, or null for an unknown release.
+        /// </summary>
+        private JObject Lookup(string lookup, NameValueCollection form)
+        {
+            string type = form["releaseType"];
+            switch (lookup)
+            {
+                case "release":
+                    JObject release = releases.Find(p => (string)p["_id"] == form["id"] || (string)p["gid"] == form["gid"]);
+                    if (release == null)
+                    {
+                        return null;
+                    }
+                    return Data(new JObject(new JProperty("releases", Public(release)), new JProperty("tracks", Public(TracksOf(release)))));
+                case "tracks":
+                    List<string> listIds = JArray.Parse(form["tracks"]).Select(p => (string)p).ToList();
+                    return Data(Public(tracks.Where(p => listIds.Contains((string)p["trackListId"]))));
+                case "artist/track":
+                    string query = form["query"].ToLowerInvariant();
+                    List<JObject> found = tracks.FindAll(p => query.Contains(((string)p["artistName"]).ToLowerInvariant()) && query.Contains(((string)p["name"]).ToLowerInvariant()));
+                    return Data(new JObject(
+                        new JProperty("tracks", new JArray(found.Select(p => new JObject(new JProperty("obj", Public(p)))))),
+                        new JProperty("releases", Public(Holding(found, type)))));
+                default:
+                    string name = form["query"].ToLowerInvariant();
+                    JArray scored = new JArray();
+                    foreach (JObject candidate in releases.Where(p => HasType(p, type)))
+                    {
+                        double score = Math.Max(Score(name, (string)candidate["name"]), Score(name, (string)candidate["artistName"]));
+                        if (score > 0)
+                        {
+                            scored.Add(new JObject(new JProperty("obj", Public(candidate)), new JProperty("score", score)));
+                        }
+                    }
+                    return Data(scored);
+            }
+        }
+
+        /// <summary>
+        /// The archive's listing of a release's images, or null when it has none.
+        /// </summary>
+        private JObject CoverArchive(string gid)
+        {
+            JObject release = releases.Find(p => (string)p["gid"] == gid);
+            if (release == null || release["images"] == null)
+            {
+                return null;
+            }
+            return new JObject(new JProperty("images", release["images"]));
+        }
+
+        /// <summary>
+        /// How much of the name the query covers, from 0 (no match) to 100 (all of it).
+        /// </summary>
+        private static double Score(string query, string name)
+        {
+            if (query.Length == 0 || name == null || !name.ToLowerInvariant().Contains(query))
+            {
+                return 0;
+            }
+            return 100.0 * query.Length / name.Length;
+        }
+
+        private static bool HasType(JObject release, string type)
+        {
+            return string.IsNullOrEmpty(type) || string.Equals((string)release["releaseType"], type, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private IEnumerable<JObject> TracksOf(JObject release)
+        {
+            List<string> listIds = release["media"].Select(p => (string)p["tracklistId"]).ToList();
+            return tracks.Where(p => listIds.Contains((string)p["trackListId"]));
+        }
+
+        /// <summary>
+        /// The releases of the type, when one is given, whose media hold the tracks' lists.
+        /// </summary>
+        private IEnumerable<JObject> Holding(List<JObject> held, string type)
+        {
+            return releases.Where(p => HasType(p, type) && TracksOf(p).Any(held.Contains));
+        }
+
+        private static JObject Data(JToken data)
+        {
+            return new JObject(new JProperty("data", data));
+        }
+
+        /// <summary>
+        /// A catalogue entry as the service sends it, without the stand-in's own keys.
+        /// </summary>
+        private static JObject Public(JObject entry)
+        {
+            JObject copy = (JObject)entry.DeepClone();
+            copy.Remove("images");
+            copy.Remove("audio");
+            return copy;
+        }
+
+        private static JArray Public(IEnumerable<JObject> entries)
+        {
+            return new JArray(entries.Select(Public));
+        }
+    }
+}
