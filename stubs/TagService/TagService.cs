@@ -1,9 +1,11 @@
 // Stand-in for the online music tag service and the cover archive (coverartarchive.org, reached
 // through http_proxy). It answers both tiers alike from catalog.json beside it: every answer is
-// found, filtered and scored from the request and the catalogue.
+// found, filtered and scored from the request and the catalogue. The fingerprints of the clips
+// that the catalogue names are taken with Debian's fpcalc when it starts.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,12 +19,13 @@ namespace Stubs
 {
     public class TagService : IDisposable
     {
-        private static readonly Regex ServicePath = new Regex(@"/(free|full)/(release|tracks|artist/track|artist/release)/$");
+        private static readonly Regex ServicePath = new Regex(@"/(free|full)/(release|tracks|artist/track|artist/release|fingerprint)/$");
 
         private readonly HttpListener listener = new HttpListener();
         private readonly TextWriter log;
         private readonly List<JObject> releases;
         private readonly List<JObject> tracks;
+        private readonly Dictionary<string, string> fingerprints = new Dictionary<string, string>();
 
         /// <summary>
         /// Reads the catalogue and starts answering on http://*:port/. Each answered request is
@@ -35,6 +38,10 @@ namespace Stubs
             releases = catalog["releases"].Children<JObject>().ToList();
             tracks = catalog["tracks"].Children<JObject>().ToList();
             this.log = log;
+            foreach (string clip in tracks.Select(p => (string)p["audio"]).Where(p => p != null).Distinct())
+            {
+                fingerprints[clip] = Fingerprint(Path.Combine(folder, clip));
+            }
 
             listener.Prefixes.Add(string.Format("http://*:{0}/", port));
             listener.Start();
@@ -132,6 +139,11 @@ namespace Stubs
                     return Data(new JObject(
                         new JProperty("tracks", new JArray(found.Select(p => new JObject(new JProperty("obj", Public(p)))))),
                         new JProperty("releases", Public(Holding(found, type)))));
+                case "fingerprint":
+                    List<JObject> heard = tracks.FindAll(p => p["audio"] != null && fingerprints[(string)p["audio"]] == form["fingerprint"]);
+                    return new JObject(new JProperty("info", new JObject()), new JProperty("data", new JObject(
+                        new JProperty("tracks", Public(heard)),
+                        new JProperty("releases", Public(Holding(heard, type))))));
                 default:
                     string name = form["query"].ToLowerInvariant();
                     JArray scored = new JArray();
@@ -144,6 +156,22 @@ namespace Stubs
                         }
                     }
                     return Data(scored);
+            }
+        }
+
+        /// <summary>
+        /// The FINGERPRINT= value that fpcalc prints for the clip.
+        /// </summary>
+        private static string Fingerprint(string clip)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("fpcalc", string.Format("\"{0}\"", clip));
+            info.RedirectStandardOutput = true;
+            info.UseShellExecute = false;
+            using (Process process = Process.Start(info))
+            {
+                string line = process.StandardOutput.ReadToEnd().Split('\n').First(p => p.StartsWith("FINGERPRINT="));
+                process.WaitForExit();
+                return line.Substring("FINGERPRINT=".Length).Trim();
             }
         }
 
