@@ -166,6 +166,8 @@ namespace Stubs
         {
             ProcessStartInfo info = new ProcessStartInfo("fpcalc", string.Format("\"{0}\"", clip));
             info.RedirectStandardOutput = true;
+            // Keeps fpcalc's "Error decoding audio frame (End of file)" at the clip's end off the log.
+            info.RedirectStandardError = true;
             info.UseShellExecute = false;
             using (Process process = Process.Start(info))
             {
