@@ -145,6 +145,7 @@ namespace Stubs
                         new JProperty("tracks", Public(heard)),
                         new JProperty("releases", Public(Holding(heard, type))))));
                 default:
+                    // artist/release
                     string name = form["query"].ToLowerInvariant();
                     JArray scored = new JArray();
                     foreach (JObject candidate in releases.Where(p => HasType(p, type)))
