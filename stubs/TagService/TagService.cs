@@ -131,8 +131,7 @@ namespace Stubs
                     }
                     return Data(new JObject(new JProperty("releases", Public(release)), new JProperty("tracks", Public(TracksOf(release)))));
                 case "tracks":
-                    List<string> listIds = JArray.Parse(form["tracks"]).Select(p => (string)p).ToList();
-                    return Data(Public(tracks.Where(p => listIds.Contains((string)p["trackListId"]))));
+                    return Data(Public(TracksIn(JArray.Parse(form["tracks"]).Select(p => (string)p).ToList())));
                 case "artist/track":
                     string query = form["query"].ToLowerInvariant();
                     List<JObject> found = tracks.FindAll(p => query.Contains(((string)p["artistName"]).ToLowerInvariant()) && query.Contains(((string)p["name"]).ToLowerInvariant()));
@@ -210,7 +209,11 @@ namespace Stubs
 
         private IEnumerable<JObject> TracksOf(JObject release)
         {
-            List<string> listIds = release["media"].Select(p => (string)p["tracklistId"]).ToList();
+            return TracksIn(release["media"].Select(p => (string)p["tracklistId"]).ToList());
+        }
+
+        private IEnumerable<JObject> TracksIn(List<string> listIds)
+        {
             return tracks.Where(p => listIds.Contains((string)p["trackListId"]));
         }
 
