@@ -264,10 +264,10 @@ namespace JalneLin
             }
 
             string url = string.Format("{0}/artist/track/", Url);
-            // Artist and track are joined with a space, e.g. "Abba Waterloo".
-            string parameter = string.Format("query={0}", artist + " " + trackName);
+            // Artist and track are joined with a space, e.g. "Abba Waterloo", and form-encoded.
+            string parameter = string.Format("query={0}", WebUtility.UrlEncode(artist + " " + trackName));
             if (type != null)
-                parameter = string.Format("query={0}&releaseType={1}", artist + " " + trackName, type.ToString());
+                parameter = string.Format("query={0}&releaseType={1}", WebUtility.UrlEncode(artist + " " + trackName), type.ToString());
             string jsonString = downloadJson(url, parameter);
 
             // There is no empty check here. An empty response makes JObject.Parse throw a reader
@@ -636,13 +636,18 @@ namespace JalneLin
 
             string fingerprint;
             string length;
-            GetFingerprintAndDuration(wavFile, out fingerprint, out length);
-
-            // The temporary wav is removed before the network call, so a failing lookup does not
-            // leave it behind.
-            if (File.Exists(wavFile))
+            // The temporary wav is removed before the network call, so neither a failing
+            // fingerprint step nor a failing lookup leaves it behind.
+            try
             {
-                File.Delete(wavFile);
+                GetFingerprintAndDuration(wavFile, out fingerprint, out length);
+            }
+            finally
+            {
+                if (File.Exists(wavFile))
+                {
+                    File.Delete(wavFile);
+                }
             }
 
             if (!string.IsNullOrEmpty(fingerprint) && !string.IsNullOrEmpty(length))
@@ -711,9 +716,9 @@ namespace JalneLin
             // name is not checked. A null name still produces the non-empty "query=", so the
             // request is sent.
             string url = string.Format("{0}/artist/release/", Url);
-            string parameter = string.Format("query={0}", name);
+            string parameter = string.Format("query={0}", WebUtility.UrlEncode(name));
             if (type != null)
-                parameter = string.Format("query={0}&releaseType={1}", name, type.ToString());
+                parameter = string.Format("query={0}&releaseType={1}", WebUtility.UrlEncode(name), type.ToString());
             string jsonString = downloadJson(url, parameter);
 
             if (string.IsNullOrEmpty(jsonString))
@@ -807,7 +812,7 @@ namespace JalneLin
                 // takes the later track's list instance instead of a copy.
                 foreach (Track track in allTracks)
                 {
-                    Track found = tracks.Find(p => p.ArtistName.Equals(track.ArtistName) && p.Name.Equals(track.Name));
+                    Track found = tracks.Find(p => string.Equals(p.ArtistName, track.ArtistName) && string.Equals(p.Name, track.Name));
                     if (found != null && track.Releases != null && track.Releases.Count > 0)
                     {
                         if (found.Releases == null)
@@ -1082,7 +1087,9 @@ namespace JalneLin
 
             using (Process p = Process.Start(info))
             {
-                StreamReader reader = p.StandardOutput;
+                // Both pipes are drained before the wait, so fpcalc never blocks on a full one.
+                p.BeginErrorReadLine();
+                StringReader reader = new StringReader(p.StandardOutput.ReadToEnd());
                 p.WaitForExit(60000);
                 while (reader.Peek() >= 0)
                 {

@@ -88,6 +88,7 @@ namespace JalneLin.Tests
             Assert.Equal(2, onSecondMedium.MediumPosition);
             Assert.Equal((short)2, onSecondMedium.Position);
             Assert.Empty(service.GetReleasesByArtistAndTrackname("Marlow Fenn", "Lantern Song", JalneLinService.ReleaseType.Single));
+            Assert.Equal("Sun & Cider", Assert.Single(service.GetReleasesByArtistAndTrackname("The Quiet Orchards", "Salt & Rye")).Name);
         }
 
         [Fact]
@@ -105,6 +106,7 @@ namespace JalneLin.Tests
             Assert.All(releases, p => Assert.Equal(100, p.Score));
 
             Assert.Equal(50, Assert.Single(service.GetAlbumByInterpretOrAlbumName("harbour")).Score);
+            Assert.Equal(100, Assert.Single(service.GetAlbumByInterpretOrAlbumName("Sun & Cider")).Score);
             Assert.Equal("Paper Boats", Assert.Single(service.GetAlbumByInterpretOrAlbumName("Marlow Fenn", JalneLinService.ReleaseType.Single)).Name);
         }
     }
