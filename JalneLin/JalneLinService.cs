@@ -371,7 +371,7 @@ namespace JalneLin
             }
             catch (WebException webEx)
             {
-                HttpWebResponse response = ((HttpWebResponse)webEx.Response);
+                HttpWebResponse response = (HttpWebResponse)webEx.Response;
                 // For this source, 400 and 404 mean "no cover" and return what was collected so
                 // far. Errors without a response (DNS failure, timeout) and all other statuses
                 // propagate.
@@ -584,8 +584,7 @@ namespace JalneLin
                 using (WebClient client = new WebClient())
                 {
                     client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.Default);
-                    byte[] data = null;
-                    data = client.DownloadData(uri);
+                    byte[] data = client.DownloadData(uri);
 
                     if (data == null)
                     {
@@ -1093,8 +1092,7 @@ namespace JalneLin
                 p.WaitForExit(60000);
                 while (reader.Peek() >= 0)
                 {
-                    string data = reader.ReadLine() + Environment.NewLine;
-                    data = data.Replace(Environment.NewLine, "");
+                    string data = reader.ReadLine();
                     if (data.StartsWith("DURATION"))
                     {
                         length = data.Substring(data.IndexOf(@"=") + 1);
@@ -1128,8 +1126,7 @@ namespace JalneLin
                 JObject o = (JObject)token;
                 JObject obj = (JObject)o["obj"];
                 Release release = ParseRelease(obj);
-                double score = (double)o["score"];
-                release.Score = score;
+                release.Score = (double)o["score"];
                 list.Add(release);
             }
 
