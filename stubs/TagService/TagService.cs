@@ -75,7 +75,7 @@ namespace Stubs
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            int status = 404;
+            HttpStatusCode status = HttpStatusCode.NotFound;
             JObject answer = null;
             try
             {
@@ -93,16 +93,16 @@ namespace Stubs
                 }
                 if (answer != null)
                 {
-                    status = 200;
+                    status = HttpStatusCode.OK;
                 }
             }
             catch (Exception)
             {
                 // A request without the parameters its lookup needs.
-                status = 400;
+                status = HttpStatusCode.BadRequest;
             }
 
-            context.Response.StatusCode = status;
+            context.Response.StatusCode = (int)status;
             if (answer != null)
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString());
@@ -111,7 +111,7 @@ namespace Stubs
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             }
             // Logged before the answer is closed, so the caller finds the line once it has the answer.
-            log.WriteLine(string.Format("{0} {1} {2}", request.HttpMethod, request.RawUrl, status));
+            log.WriteLine(string.Format("{0} {1} {2}", request.HttpMethod, request.RawUrl, (int)status));
             context.Response.Close();
         }
 
